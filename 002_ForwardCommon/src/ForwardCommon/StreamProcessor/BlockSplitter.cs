@@ -70,10 +70,10 @@ namespace ForwardCommon.StreamProcessor
                 // restored here to keep the block's opening marker.
                 _buffer.AddRange(_startFinder.GetPattern());
             }
-            if (endFound)
+            if (endFound && _writing)
             {
-                // An end marker seen while not writing still fires with whatever the buffer holds
-                // from the last block, because the buffer is cleared only on a new start.
+                // An end marker seen while not writing is ignored, so the buffer left from the
+                // last block is not raised again.
                 _writing = false;
                 // если буфер пуст или нет подписчиков - выходим.
                 if (OnDataReady != null)
