@@ -98,6 +98,13 @@ namespace Tests
                 Assert.NotEqual(0, run.WaitExit());
                 Assert.Contains("Unknown plugin type: NoSuchPlugin", run.Output);
             }
+
+            config = MixForwardRun.Config("PLUGIN", MixForwardRun.FreePort());
+            using (var run = new MixForwardRun(config))
+            {
+                Assert.NotEqual(0, run.WaitExit());
+                Assert.Contains("Cannot create server. Autonomous plugin type: SplitterPlugin", run.Output);
+            }
         }
 
         [Fact]
