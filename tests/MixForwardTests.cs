@@ -26,7 +26,7 @@ namespace Tests
             }
         }
 
-        static void assertForwarded(MixForwardRun run, ForwardReceiver receiver)
+        static void assertForwarded(ProgramRun run, ForwardReceiver receiver)
         {
             string received = receiver.WaitFor(Station1, Station2);
             Assert.Contains(Station1, received);
@@ -43,8 +43,8 @@ namespace Tests
         {
             using (var receiver = new ForwardReceiver())
             {
-                MixForwardConfig config = MixForwardRun.Config(portType, receiver.Port);
-                using (var run = new MixForwardRun(config))
+                MixForwardConfig config = ProgramRun.Config(portType, receiver.Port);
+                using (var run = ProgramRun.MixForward(config))
                 {
                     Assert.True(run.WaitLine("Started"), run.Output);
                     if (portType == "TCP")
@@ -69,9 +69,9 @@ namespace Tests
             using (var pair = new SocatPair())
             using (var receiver = new ForwardReceiver())
             {
-                MixForwardConfig config = MixForwardRun.Config("RS232", receiver.Port);
+                MixForwardConfig config = ProgramRun.Config("RS232", receiver.Port);
                 config.RS232Settings = new RS232Settings { PortName = pair.PortA, BaudRate = 9600 };
-                using (var run = new MixForwardRun(config))
+                using (var run = ProgramRun.MixForward(config))
                 using (var far = pair.OpenB())
                 {
                     Assert.True(run.WaitLine("Started"), run.Output);
@@ -84,23 +84,23 @@ namespace Tests
         [Fact]
         public void Start_ReportsUnknownPortTypeAndProtocol()
         {
-            MixForwardConfig config = MixForwardRun.Config("XYZ", MixForwardRun.FreePort());
-            using (var run = new MixForwardRun(config))
+            MixForwardConfig config = ProgramRun.Config("XYZ", ProgramRun.FreePort());
+            using (var run = ProgramRun.MixForward(config))
             {
                 Assert.True(run.WaitLine("Port type TCP (unknown port type 'XYZ')"), run.Output);
                 Assert.True(run.WaitLine("Started 'TCP' server at port " + config.ServerPort), run.Output);
             }
 
-            config = MixForwardRun.Config("TCP", MixForwardRun.FreePort());
+            config = ProgramRun.Config("TCP", ProgramRun.FreePort());
             config.ProtocolName = "NoSuchPlugin";
-            using (var run = new MixForwardRun(config))
+            using (var run = ProgramRun.MixForward(config))
             {
                 Assert.NotEqual(0, run.WaitExit());
                 Assert.Contains("Unknown plugin type: NoSuchPlugin", run.Output);
             }
 
-            config = MixForwardRun.Config("PLUGIN", MixForwardRun.FreePort());
-            using (var run = new MixForwardRun(config))
+            config = ProgramRun.Config("PLUGIN", ProgramRun.FreePort());
+            using (var run = ProgramRun.MixForward(config))
             {
                 Assert.NotEqual(0, run.WaitExit());
                 Assert.Contains("Cannot create server. Autonomous plugin type: SplitterPlugin", run.Output);
@@ -110,9 +110,9 @@ namespace Tests
         [Fact]
         public void Forward_ReconnectsWhenReceiverComesUp()
         {
-            int forwardPort = MixForwardRun.FreePort();
-            MixForwardConfig config = MixForwardRun.Config("TCP", forwardPort);
-            using (var run = new MixForwardRun(config))
+            int forwardPort = ProgramRun.FreePort();
+            MixForwardConfig config = ProgramRun.Config("TCP", forwardPort);
+            using (var run = ProgramRun.MixForward(config))
             using (var client = new TcpClient())
             {
                 Assert.True(run.WaitLine("Started"), run.Output);

@@ -289,6 +289,25 @@ namespace PosAggregator
             Logger.WriteLog(string.Format("Disabled {0}", String.Join (" ", lstDisabled)));
         }
 
+        /// <summary>
+        /// Starts at once the source named by the message's "slave" parameter, when it is idle.
+        /// </summary>
+        public void PullData(Msg msg)
+        {
+            string slave = msg.GetParam("slave");
+            RemoteSourceStatus item;
+            lock (_lock)
+            {
+                item = _remoteSources.FirstOrDefault(s => s.Slave == slave && !s.IsRunning);
+            }
+
+            Logger.WriteLog(string.Format("{0} PullData {1}", DateTime.Now, item != null ? slave : "<none idle>"));
+            if (item != null)
+            {
+                startNextAggregation(item);
+            }
+        }
+
         public void Delete()
         {
             Logger.WriteLog(string.Format("{0} Delete", DateTime.Now));

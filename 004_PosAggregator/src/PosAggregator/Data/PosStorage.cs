@@ -1,4 +1,4 @@
-using System.Data.OleDb;
+using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
 using PosAggregator.Data.MsSql;
@@ -12,9 +12,10 @@ namespace PosAggregator.Data
 
         public PosStorage(string connectionString)
         {
-            // The source string is in OLE DB form; clearing Provider lets
+            // The source string is in OLE DB form; removing Provider lets
             // SqlConnectionStringBuilder accept it, since SqlClient rejects the Provider keyword.
-            var oleDbConnectionStringBuilder = new OleDbConnectionStringBuilder(connectionString) { Provider = string.Empty };
+            var oleDbConnectionStringBuilder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            oleDbConnectionStringBuilder.Remove("Provider");
             var sqlConnectionStringBuilder = new SqlConnectionStringBuilder(oleDbConnectionStringBuilder.ConnectionString);
             _connectionString = sqlConnectionStringBuilder.ConnectionString;
         }

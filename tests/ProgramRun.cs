@@ -11,29 +11,40 @@ using MixForward;
 
 namespace Tests
 {
-    /// <summary>The built MixForward.exe, started under mono with a config written by the test.</summary>
-    public sealed class MixForwardRun : IDisposable
+    /// <summary>A built program of the suite, started under mono; its output lines are collected.</summary>
+    public sealed class ProgramRun : IDisposable
     {
         readonly Process _process;
         readonly List<string> _lines = new List<string>();
-        readonly string _configFile = Path.GetTempFileName();
+        readonly string _tempFile;
+        readonly bool _stopsOnEnter;
 
-        public MixForwardRun(MixForwardConfig config)
+        public ProgramRun(string exe, string args = "", string tempFile = null, bool stopsOnEnter = true)
         {
-            using (var stream = File.Create(_configFile))
-                new XmlSerializer(typeof(MixForwardConfig)).Serialize(stream, config);
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(MixForwardRun).Assembly.Location), "MixForward.exe");
-            _process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", exe, _configFile))
+            _tempFile = tempFile;
+            _stopsOnEnter = stopsOnEnter;
+            exe = Path.Combine(Path.GetDirectoryName(typeof(ProgramRun).Assembly.Location), exe);
+            _process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, args))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             });
-            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
-            _process.BeginErrorReadLine();
-            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
+            DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
+            _process.OutputDataReceived += collect;
+            _process.ErrorDataReceived += collect;
             _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        /// <summary>MixForward.exe with the given config.</summary>
+        public static ProgramRun MixForward(MixForwardConfig config)
+        {
+            string file = Path.GetTempFileName();
+            using (var stream = File.Create(file))
+                new XmlSerializer(typeof(MixForwardConfig)).Serialize(stream, config);
+            return new ProgramRun("MixForward.exe", "\"" + file + "\"", file);
         }
 
         public static MixForwardConfig Config(string portType, int forwardPort)
@@ -71,23 +82,21 @@ namespace Tests
 
         public int WaitExit()
         {
-            Assert(_process.WaitForExit(20000));
+            Xunit.Assert.True(_process.WaitForExit(20000));
             _process.WaitForExit();
             return _process.ExitCode;
         }
-
-        static void Assert(bool value) { Xunit.Assert.True(value); }
 
         public void Dispose()
         {
             try
             {
                 _process.StandardInput.WriteLine();
-                if (!_process.WaitForExit(10000)) _process.Kill();
+                if (!_stopsOnEnter || !_process.WaitForExit(10000)) _process.Kill();
             }
             catch (InvalidOperationException) { }
             catch (IOException) { }
-            File.Delete(_configFile);
+            if (_tempFile != null) File.Delete(_tempFile);
         }
     }
 
