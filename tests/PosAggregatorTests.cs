@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -75,6 +76,54 @@ namespace Tests
                 Assert.True(run.WaitLine("action=\"PULLDATA\""), run.Output);
                 Assert.DoesNotContain("PullData", run.Output);
             }
+        }
+
+        class NoLog : ILogWriter
+        {
+            public void WriteLog(string msg) { }
+        }
+
+        [Fact]
+        public void Replication_ThroughSpReplicateOnTheStandIn()
+        {
+            // Mono's settings provider reads the host program's config, not this one's connectionStrings.
+            const string name = "PosAggregator.Properties.Settings.posConnectionString";
+            PosAggregator.Properties.Settings.Default["posConnectionString"] = ConfigurationManager.ConnectionStrings[name].ConnectionString;
+            var events = new BlockingCollection<string>();
+            var client = new PosAggregatorClient("POS_AGGREGATOR", "9", "agg", null, new NoLog());
+            client.TaskComplete += (s, e) => events.Add(string.Format("complete {0} {1} {2} {3} {4} {5}",
+                e.Server.Slave, e.Result.Server, e.Result.Source, e.Result.User, e.RestoreFromFail, e.Result.LastTime.HasValue));
+            client.TaskFail += (s, e) => events.Add("fail " + e.Server.Slave + " " + e.Message);
+            Func<string, string> pull = slave =>
+            {
+                client.PullData(Msg.Parse("<msg type=\"POS_AGGREGATOR\" id=\"9\" action=\"PULLDATA\" slave=\"" + slave + "\"/>"));
+                string e;
+                return events.TryTake(out e, 15000) ? e : null;
+            };
+            string got;
+
+            using (var sql = new ProgramRun("SqlServerStandIn.exe", "14330 src1", stopsOnEnter: false))
+            {
+                Assert.True(sql.WaitLine("SQL Server stand-in on"), sql.Output);
+                client.Setup(Msg.Parse("<msg type=\"POS_AGGREGATOR\" id=\"9\" action=\"SETUP\">" +
+                    "<SERVER slave=\"s1\" timeout=\"600\" active=\"1\" connectionstring=\"Provider=SQLOLEDB;Data Source=src1;Initial Catalog=pos;User ID=u1;Password=p\"/>" +
+                    "<SERVER slave=\"s2\" timeout=\"600\" active=\"0\" connectionstring=\"Provider=SQLOLEDB;Data Source=src2;Initial Catalog=pos;User ID=u2;Password=p\"/></msg>"));
+                Assert.True(events.TryTake(out got, 15000));
+                Assert.Equal("complete s1 s1 src1 u1 False False", got);
+                Assert.Equal("complete s1 s1 src1 u1 False True", pull("s1"));
+                Assert.StartsWith("fail s2 Could not find server 'src2' in sys.servers.", pull("s2"));
+            }
+
+            // Down: the slave fails; up again: a pull completes it, restored from the failure.
+            Assert.StartsWith("fail s1", pull("s1"));
+            using (var sql = new ProgramRun("SqlServerStandIn.exe", "14330 src1", stopsOnEnter: false))
+            {
+                Assert.True(sql.WaitLine("SQL Server stand-in on"), sql.Output);
+                for (int i = 0; i < 30 && (got = pull("s1")).StartsWith("fail"); i++)
+                    Thread.Sleep(1000);
+                Assert.Equal("complete s1 s1 src1 u1 True False", got);
+            }
+            client.Delete();
         }
 
         [Fact]

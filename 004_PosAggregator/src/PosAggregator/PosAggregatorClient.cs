@@ -190,11 +190,12 @@ namespace PosAggregator
         {
             lock (_lock)
             {
-                // A null item or an overdue source gets the minimum delay instead of zero or a
-                // negative wait.
-                if (item != null && item.NextTime > DateTime.Now)
+                // A source not yet due is waited for until its NextTime; a null item or an overdue
+                // source gets the minimum delay instead of zero or a negative wait.
+                DateTime now = DateTime.Now;
+                if (item != null && item.NextTime > now)
                 {
-                    return item.NextTimeout;
+                    return item.NextTime - now;
                 }
 
                 return Constants.MINIMUM_TIMER_DELAY;
