@@ -96,6 +96,8 @@ namespace Tests
             client.TaskFail += (s, e) => events.Add("fail " + e.Server.Slave + " " + e.Message);
             Func<string, string> pull = slave =>
             {
+                // A run reports its end just before it marks itself idle.
+                Thread.Sleep(200);
                 client.PullData(Msg.Parse("<msg type=\"POS_AGGREGATOR\" id=\"9\" action=\"PULLDATA\" slave=\"" + slave + "\"/>"));
                 string e;
                 return events.TryTake(out e, 15000) ? e : null;
