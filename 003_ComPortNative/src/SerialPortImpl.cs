@@ -179,13 +179,14 @@ namespace ComPortNative
 				}
 
 				long count = (long)read(handle, buffer, (UIntPtr)buffer.Length);
+				int error = count < 0 ? Marshal.GetLastWin32Error() : 0;
 				if (count > 0)
 				{
 					byte[] data = new byte[count];
 					Array.Copy(buffer, data, count);
 					ProcessData(data);
 				}
-				else if (count == 0 || (Marshal.GetLastWin32Error() != EINTR && Marshal.GetLastWin32Error() != EAGAIN))
+				else if (error != EINTR && error != EAGAIN)
 				{
 					// The line is gone (e.g. the far end of a pseudo-terminal closed): wait for Close.
 					Thread.Sleep(POLL_TIMEOUT);

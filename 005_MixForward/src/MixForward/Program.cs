@@ -56,7 +56,7 @@ namespace MixForward
             _server.OnClientDisconnected += (s, e) => log("Disconnected: {0}", e.ClientName);
             _server.OnError += (s, e) => log("Server error: {0}", e.Value.Message);
 
-            _plugin = createPlugin(config, portType);
+            _plugin = createPlugin(config);
             log("Plugin: {0}", _plugin.GetFullDescription());
             _server.OnDataReceived += onDataReceived;
             _plugin.OnResponse += (s, e) => _server.Send(_client, e.Data);
@@ -69,10 +69,11 @@ namespace MixForward
             _forward.AsynConnect(config.ForwardAddress, config.ForwardPort);
         }
 
-        private IPosPlugin2 createPlugin(MixForwardConfig config, string portType)
+        private IPosPlugin2 createPlugin(MixForwardConfig config)
         {
+            // ServerFactory makes a PluginServer for PortType PLUGIN only.
             PluginServer pluginServer = _server as PluginServer;
-            if (portType == PortType.PLUGIN && pluginServer != null)
+            if (pluginServer != null)
             {
                 return pluginServer.CreatePlugin();
             }
