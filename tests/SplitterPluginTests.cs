@@ -79,6 +79,23 @@ namespace Tests
         }
 
         [Fact]
+        public void Splitter_OneByteAndSelfOverlappingMarkers()
+        {
+            var blocks = new List<string>();
+            var oneByte = new ForwardCommon.StreamProcessor.BlockSplitter(Cp1251.GetBytes("["), Cp1251.GetBytes("]"));
+            oneByte.OnDataReady += (s, e) => blocks.Add(Cp1251.GetString(e.Data));
+            oneByte.AddBytes(Cp1251.GetBytes("x[a]"));
+            Assert.Equal(new[] { "[a]" }, blocks);
+
+            // "ab" after a full "aab" is no second start marker.
+            blocks.Clear();
+            var overlapping = new ForwardCommon.StreamProcessor.BlockSplitter(Cp1251.GetBytes("aab"), Cp1251.GetBytes("."));
+            overlapping.OnDataReady += (s, e) => blocks.Add(Cp1251.GetString(e.Data));
+            overlapping.AddBytes(Cp1251.GetBytes("aababx."));
+            Assert.Equal(new[] { "aababx." }, blocks);
+        }
+
+        [Fact]
         public void Contracts_RefuseEmptyPayloads()
         {
             Assert.Throws<ArgumentNullException>(() => new DataReadyEventArgs("", new XmlDocument()));

@@ -58,8 +58,9 @@ namespace ForwardCommon.StreamProcessor
             {
                 // A byte can extend only partial matches up to the longest one so far, so
                 // positions above _maxMatch+1 need not be scanned. Example: after matching 2 bytes
-                // (_maxMatch = 1) only indices 2, 1 and 0 are checked.
-                int maxMatchOldX1 = _maxMatch + 1;
+                // (_maxMatch = 1) only indices 2, 1 and 0 are checked. The scan never passes the
+                // pattern's last index.
+                int maxMatchOldX1 = Math.Min(_maxMatch + 1, _length - 1);
 
                 _maxMatch = 0;
 
@@ -75,9 +76,8 @@ namespace ForwardCommon.StreamProcessor
                             // проверка индекса на соответствие последней переменной
                             if (i == _length - 1)
                             {
-                                // Initialize does nothing on a bool array, so partial-match flags
-                                // survive a full match.
-                                _matches.Initialize();
+                                // Partial-match flags are cleared so none survive a full match.
+                                Array.Clear(_matches, 0, _length);
 
                                 // Найдено полное соответствие - ВЫХОД
                                 return true;
