@@ -94,6 +94,9 @@ namespace Tests
             client.TaskComplete += (s, e) => events.Add(string.Format("complete {0} {1} {2} {3} {4} {5}",
                 e.Server.Slave, e.Result.Server, e.Result.Source, e.Result.User, e.RestoreFromFail, e.Result.LastTime.HasValue));
             client.TaskFail += (s, e) => events.Add("fail " + e.Server.Slave + " " + e.Message);
+            // A subscriber's error neither fails the run nor stops the client.
+            client.TaskComplete += (s, e) => { throw new InvalidOperationException("subscriber"); };
+            client.TaskFail += (s, e) => { throw new InvalidOperationException("subscriber"); };
             Func<string, string> pull = slave =>
             {
                 // A run reports its end just before it marks itself idle.

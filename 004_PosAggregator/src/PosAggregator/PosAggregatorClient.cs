@@ -22,7 +22,7 @@ namespace PosAggregator
         private void onTaskStarted(RemoteSourceStatus s)
         {
             Trace.WriteLine(string.Format("{1} notifyStart {0}",s.Slave,DateTime.Now));
-            TaskStarted.RaiseEvent(this, new RemoteSourceEventArgs(s));
+            raise(TaskStarted, new RemoteSourceEventArgs(s));
         }
 
         /// <summary>
@@ -31,13 +31,29 @@ namespace PosAggregator
         private void onTaskComplete(RemoteSourceStatus s, IReplicateResult result, bool restoreFromFail)
         {
             Trace.WriteLine(string.Format("{1} notifyComplete {0}",s.Slave,DateTime.Now));
-            TaskComplete.RaiseEvent(this, new RemoteSourceEventArgs(s, result, restoreFromFail));
+            raise(TaskComplete, new RemoteSourceEventArgs(s, result, restoreFromFail));
         }
 
         private void onTaskFail(RemoteSourceStatus s, string reason)
         {
             Trace.WriteLine(string.Format("{1} notifyFail {0}", s.Slave,DateTime.Now));
-            TaskFail.RaiseEvent(this, new RemoteSourceEventArgs(s, reason));
+            raise(TaskFail, new RemoteSourceEventArgs(s, reason));
+        }
+
+        /// <summary>
+        /// A subscriber's error is traced; it neither counts as a failed run nor escapes the pool
+        /// thread.
+        /// </summary>
+        private void raise(EventHandler<RemoteSourceEventArgs> handler, RemoteSourceEventArgs e)
+        {
+            try
+            {
+                handler.RaiseEvent(this, e);
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex);
+            }
         }
 
         #region Fields
@@ -207,12 +223,18 @@ namespace PosAggregator
             Logger.WriteLog (string.Format("{0} startNextAggregation fired (item = {1})", 
                 DateTime.Now, item != null ? item.Slave : "<null>"));
 
-            if (item != null)
+            bool idle;
+            lock (_lock)
             {
-                // Marked running before queueing so the re-arm below does not pick the same source
-                // again.
-                item.IsRunning = true;
+                // The item was picked before the timer fired and may have been started since, so
+                // it is checked again here. Marked running before queueing so the re-arm below does
+                // not pick the same source again.
+                idle = item != null && !item.IsRunning;
+                if (idle) item.IsRunning = true;
+            }
 
+            if (idle)
+            {
                 ThreadPool.QueueUserWorkItem(o =>
                 {
                     try
