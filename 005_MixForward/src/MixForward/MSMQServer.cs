@@ -204,6 +204,8 @@ namespace MixForward
         {
             QueueData data = getData(queueName);
             data.Timer.Change(Timeout.Infinite, Timeout.Infinite);
+            // The next getData makes a new timer, so this one is released.
+            data.Timer.Dispose();
             if (data.Cursor != null)
             {
                 data.Cursor.Dispose();

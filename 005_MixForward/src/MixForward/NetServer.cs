@@ -127,9 +127,14 @@ namespace MixForward
                     // A null data array throws here; the exception is reported through OnError and
                     // the method returns false.
                     args.SetBuffer(data, 0, data.Length);
+                    // The args are released when the send completes, at once (false) or later.
+                    args.Completed += (o, e) => e.Dispose();
                     // SendAsync returns at once. True means only that the send was handed to the
                     // socket, not that it finished.
-                    s.SendAsync(args);
+                    if (!s.SendAsync(args))
+                    {
+                        args.Dispose();
+                    }
                     return true;
                 }
             }

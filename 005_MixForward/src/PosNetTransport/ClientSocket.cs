@@ -239,6 +239,11 @@ namespace PosNetTransport
 						// Socket cannot connect again.
 						lock(this)
 						{
+							// Close may have run since the loop's check; after it no new socket is made.
+							if( m_ExitThread != 0 )
+							{
+								break;
+							}
 						    try 
 						    {
 								m_sock.Close();
