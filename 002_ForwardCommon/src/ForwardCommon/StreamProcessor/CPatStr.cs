@@ -108,8 +108,7 @@ namespace ForwardCommon.StreamProcessor
         public byte[] GetPattern()
         {
             // A copy is returned so callers cannot alter the pattern being matched.
-            byte[] result = _pattern.Clone() as byte[];
-            return result;
+            return _pattern.Clone() as byte[];
         }
     }
 }

@@ -116,7 +116,7 @@ namespace SplitterPlugin.Plugin
         private IByteStreamSplitter _splitter = new BlockSplitter(Encoding.ASCII.GetBytes(START_BLOCK), Encoding.ASCII.GetBytes(END_BLOCK));
 
         // Класс получения структуры xml из потока данных - необходимо, так как в потоке структура добавляется раньше любых изменений
-        private IXmlGetter _xmlGetter = new global::SplitterPlugin.StreamProcessor.XmlGetter(Encoding.GetEncoding(CODE_PAGE));
+        private IXmlGetter _xmlGetter = new XmlGetter(Encoding.GetEncoding(CODE_PAGE));
     }
 
     /// <summary>
