@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 namespace ComPortNative
 {
 	public class ComHelperDataArgs: EventArgs
@@ -37,7 +35,7 @@ namespace ComPortNative
 		public void ProcessData(byte[] data)
 		{
 			// forward data to OnDataReceived event handler
-			raise_OnDataReceived(this, new ComHelperDataArgs(data));
+			raiseDataReceived(this, new ComHelperDataArgs(data));
 		}
 
 		public virtual string PortName
@@ -48,17 +46,13 @@ namespace ComPortNative
 
 		public virtual bool RTS
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get { return _RTS; }
-			[param: MarshalAs(UnmanagedType.U1)]
 			set { _RTS = value; }
 		}
 		
 		public virtual bool DTR
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get { return _DTR; }
-			[param: MarshalAs(UnmanagedType.U1)]
 			set { _DTR = value; }
 		}
 		
@@ -68,7 +62,7 @@ namespace ComPortNative
 			set { _baudRate = value; }
 		}
 
-		protected virtual void raise_OnDataReceived(object sender, ComHelperDataArgs e)
+		protected virtual void raiseDataReceived(object sender, ComHelperDataArgs e)
 		{
 			// Copies the delegate first so a handler removed on another thread between the null
 			// test and the call cannot cause a null call.
@@ -86,20 +80,11 @@ namespace ComPortNative
 		}
 		
 		/// <summary>
-		/// Both branches close the port, so finalization and explicit disposal release the native
-		/// port the same way.
+		/// Finalization and explicit disposal release the native port the same way.
 		/// </summary>
-		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
+		protected virtual void Dispose(bool bDisposing)
 		{
-			if (bDisposing)
-			{
-				Close();
-			}
-			else
-			{
-				Close();
-			}
+			Close();
 		}
 
 		public void Dispose()

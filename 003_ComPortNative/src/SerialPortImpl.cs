@@ -54,7 +54,6 @@ namespace ComPortNative
 		Thread _readThread;
 		volatile bool _stopReading;
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Open()
 		{
 			Close();
@@ -107,7 +106,6 @@ namespace ComPortNative
 			}
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Send(byte[] data)
 		{
 			if (m_Serial == null)
