@@ -91,11 +91,11 @@ namespace PosAggregator
         #region PosAggregatorClient Members
         #region Properties
 
-        #region Properties (start of stop listening)
+        #region Properties (runner)
 
         public IStoredProcRunner Runner { get; private set; }
 
-        #endregion Properties (start of stop listening)
+        #endregion Properties (runner)
 
         #region Properties (logger)
 
@@ -347,6 +347,6 @@ namespace PosAggregator
         #endregion Methods (public)
 
         #endregion Methods
-        #endregion PosAggregator Members
+        #endregion PosAggregatorClient Members
     }
 }

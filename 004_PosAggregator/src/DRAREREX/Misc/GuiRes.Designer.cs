@@ -3,7 +3,7 @@ namespace DRAREREX.Misc {
     ///   Класс ресурса со строгой типизацией для поиска локализованных строк и т.д.
     /// </summary>
     // Этот класс создан автоматически классом StronglyTypedResourceBuilder
-    // с помощью such средства, как ResGen или Visual Studio.
+    // с помощью такого средства, как ResGen или Visual Studio.
     // Чтобы добавить или удалить член, измените файл GuiRes.resx и снова запустите ResGen
     // с параметром /str или перестройте свой проект VS.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
