@@ -122,7 +122,7 @@ namespace MixForward
                 data = new QueueData
                         {
                             Queue = queue,
-                            Timer = new System.Threading.Timer(new System.Threading.TimerCallback(onTimer), queueName, Timeout.Infinite, Timeout.Infinite),
+                            Timer = new System.Threading.Timer(onTimer, queueName, Timeout.Infinite, Timeout.Infinite),
                             Terminal = _settings.Queues.First(q => q.Path == queueName).Terminal
                         };
                 _queues[queueName] = data;

@@ -28,7 +28,7 @@ namespace MixForward
 
             // Errors raised by the wrapped plugin are passed on through this wrapper's OnPosError
             // event.
-            _plugin.OnPosError += new EventHandler<PosErrorEventArgs>(onPosError);
+            _plugin.OnPosError += onPosError;
         }
 
         #region IPosPlugin2 Members
@@ -96,7 +96,7 @@ namespace MixForward
         /// </summary>
         private void onPosError(object sender/*鉴于Plugin有时候会传递null值，所以不能使用IPosPlugin*/, PosErrorEventArgs e)
         {
-            CSU.Call<PosErrorEventArgs>(this, OnPosError, e);
+            CSU.Call(this, OnPosError, e);
         }
     }
 }

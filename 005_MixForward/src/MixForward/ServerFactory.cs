@@ -14,16 +14,16 @@ namespace MixForward
         {
             // TCP is left out of the map on purpose; it is the fallback.
             Dictionary<string, Func<MixForwardConfig, IServer>> creators = new Dictionary<string, Func<MixForwardConfig, IServer>>();
-            creators[PortType.RS232] = new Func<MixForwardConfig, IServer>(createComServer);
-            creators[PortType.UDP] = new Func<MixForwardConfig, IServer>(createNetServerUdp);
-            creators[PortType.MSMQ] = new Func<MixForwardConfig, IServer>(createMSMQServer);
-            creators[PortType.PLUGIN] = new Func<MixForwardConfig, IServer>(createPluginServer);
+            creators[PortType.RS232] = createComServer;
+            creators[PortType.UDP] = createNetServerUdp;
+            creators[PortType.MSMQ] = createMSMQServer;
+            creators[PortType.PLUGIN] = createPluginServer;
 
             Func<MixForwardConfig, IServer> creator;
             if (!creators.TryGetValue(portType, out creator))
             {
                 portType = PortType.TCPIP;
-                creator = new Func<MixForwardConfig, IServer>(createNetServerTCP);
+                creator = createNetServerTCP;
             }
             return creator(config);
         }
