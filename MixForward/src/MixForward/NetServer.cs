@@ -119,9 +119,15 @@ namespace MixForward
             try
             {
                 Socket s;
+                bool connected;
+                // The transport's pool threads write the map while Send reads it.
+                lock (_sockets)
+                {
+                    connected = _sockets.TryGetValue(clientId, out s);
+                }
                 // An id that has never connected, or has already disconnected, returns false
                 // without raising OnError.
-                if (_sockets.TryGetValue(clientId, out s))
+                if (connected)
                 {
                     SocketAsyncEventArgs args = new SocketAsyncEventArgs();
                     // A null data array throws here; the exception is reported through OnError and
@@ -173,8 +179,12 @@ namespace MixForward
         private void onClientConnected(Socket socket, IPEndPoint pt)
         {
             string id = getClientId(pt);
-            // The indexer replaces any socket already stored for the same endpoint id.
-            _sockets[id] = socket;
+            // The indexer replaces any socket already stored for the same endpoint id. The transport
+            // raises connects and disconnects on pool threads, so every use of the map takes its lock.
+            lock (_sockets)
+            {
+                _sockets[id] = socket;
+            }
             CSU.Call(this, OnClientConnected, new ServerEventArgs(id, id));
         }
 
@@ -185,7 +195,10 @@ namespace MixForward
         {
             string id = getClientId(pt);
             // Removing an id that is not in the map does nothing.
-            _sockets.Remove(id);
+            lock (_sockets)
+            {
+                _sockets.Remove(id);
+            }
             CSU.Call(this, OnClientDisconnected, new ServerEventArgs(id, id));
         }
 
